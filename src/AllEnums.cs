@@ -1,6 +1,6 @@
 /*
  * Enumerations shared across the app: actions for ActionsOfApplication, gender, report period,
- * column changes, dependency kinds and search modes.
+ * column changes, dependency kinds, search modes and the outcome of adding a purchase.
  */
 namespace Zaldevik
 {
@@ -35,6 +35,10 @@ namespace Zaldevik.Classes
 	{
 		Purchase,
 		Item
+	}
+	public enum CallbackPurchasesAdding
+	{
+		AlreadyExist, Success, Error
 	}
 	public enum TypeSearching
 	{

@@ -1,6 +1,5 @@
 /*
- * Starts the app by constructing MainWindow. On exit it stops the purchase page's bot from
- * receiving when that page and its bot exist and the bot is receiving.
+ * Starts the app by constructing MainWindow. On exit it stops the Telegram bot through TBC.
  */
 using Zaldevik.Pages;
 using System.Windows;
@@ -18,7 +17,7 @@ namespace Zaldevik
 		}
 		protected override void OnExit(ExitEventArgs e)
 		{
-			if (Zaldevik.MainWindow.purchasePage != null && Zaldevik.MainWindow.purchasePage.bot != null && Zaldevik.MainWindow.purchasePage.bot.BotClient.IsReceiving) Zaldevik.MainWindow.purchasePage.bot.BotClient.StopReceiving();
+			Classes.TBC.SetStateOfTelegramBot(false);
 		}
 	}
 }

@@ -21,7 +21,7 @@ namespace Zaldevik
             // the dark RGB 25, 35, 45.
             if (System.Convert.ToBoolean(value))
             {
-                b.Color = parameter == null ? Colors.Red : (Color)MyDialogWindow.ConvertFromString(parameter.ToString());
+                b.Color = parameter == null ? Colors.Red : (Color)ColorConverter.ConvertFromString(parameter.ToString());
             }
             else
             {

@@ -117,4 +117,33 @@ namespace Zaldevik
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
     }
+
+    public class MyInventories
+    {
+        private static string dir = "Settings";
+
+        private static string path = System.AppDomain.CurrentDomain.BaseDirectory + dir + "\\Inventories.json";
+
+        public static System.Collections.ObjectModel.ObservableCollection<MyInventoriesClass> Inventories = new System.Collections.ObjectModel.ObservableCollection<MyInventoriesClass>();
+
+        public static void Load()
+        {
+            if (Inventories.Count() == 0)
+            {
+                if (!System.IO.Directory.Exists(System.AppDomain.CurrentDomain.BaseDirectory + dir))
+                    System.IO.Directory.CreateDirectory(System.AppDomain.CurrentDomain.BaseDirectory + dir);
+                if (System.IO.File.Exists(path))
+                    Inventories = JsonConvert.DeserializeObject<System.Collections.ObjectModel.ObservableCollection<MyInventoriesClass>>(System.IO.File.ReadAllText(path));
+            }
+        }
+
+        public static System.Threading.Tasks.Task Save()
+        {
+            if (!System.IO.Directory.Exists(System.AppDomain.CurrentDomain.BaseDirectory + dir))
+                System.IO.Directory.CreateDirectory(System.AppDomain.CurrentDomain.BaseDirectory + dir);
+            var si = JsonConvert.SerializeObject(Inventories);
+            System.IO.File.WriteAllText(path, si);
+            return System.Threading.Tasks.Task.CompletedTask;
+        }
+    }
 }

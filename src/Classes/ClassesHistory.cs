@@ -6,7 +6,7 @@
 using System;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
-using Servises.Classes;
+using JetBrains.Annotations;
 
 namespace Zaldevik.Classes
 {

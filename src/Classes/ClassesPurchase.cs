@@ -10,11 +10,6 @@ using System.Windows.Media;
 
 namespace Zaldevik.Classes
 {
-	public enum CallbackPurchasesAdding
-	{
-		AlreadyExist, Success, Error
-	}
-
 	public class PurchaseClass : INotifyPropertyChanged
 	{
 		#region Свойства

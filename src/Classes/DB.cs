@@ -1076,7 +1076,7 @@ namespace Zaldevik.Classes
             return d;
         }
 
-        public static async Task<ObservableCollection<ItemClass>> SearchItems(DateTime dt, PeriodDate period, TypeSearching type, string searching_text, MyCategoryClass category)
+        public static async Task<ObservableCollection<ItemClass>> SearchItems(DateTime dt, PeriodDate period, TypeSearching type, string searching_text, MyCategoryClass category = null)
         {
             #region for purchases
 
@@ -1357,7 +1357,7 @@ namespace Zaldevik.Classes
                             if (long.TryParse(it.Split('|').Last(), out long resparse) && MySettings.Settings.Users != null &&
                                 MySettings.Settings.Users.Where(x => x.Id == resparse).Count() == 0)
                             {
-                                MySettings.Settings.Users.Add(new Classes.User()
+                                MySettings.Settings.Users.Add(new User()
                                 {
                                     Id = resparse,
                                     Name = "[Неиспользуемый в базе]"
@@ -1370,7 +1370,7 @@ namespace Zaldevik.Classes
                             if (long.TryParse(it2.Split('|').Last(), out long resparse) && MySettings.Settings.Users != null &&
                                 MySettings.Settings.Users.Where(x => x.Id == resparse).Count() == 0)
                             {
-                                MySettings.Settings.Users.Add(new Classes.User()
+                                MySettings.Settings.Users.Add(new User()
                                 {
                                     Id = resparse,
                                     Name = "[Неиспользуемый в базе]"

@@ -208,7 +208,7 @@ namespace Zaldevik.Classes
 			}));
 		}
 
-		public static async Task ShowNotifyStreamDispatcher(string title, string text, MyNotify.TypeViewBox typeImage, TimeSpan timeout, bool IsLock)
+		public static async Task ShowNotifyStreamDispatcher(string title, string text, MyNotify.TypeViewBox typeImage, TimeSpan timeout, bool IsLock = false)
 		{
 			await Application.Current.Dispatcher.BeginInvoke(new Action(() =>
 			{

@@ -1,4 +1,3 @@
-using Zaldevik.MyMessageBox;
 using System;
 using System.IO;
 

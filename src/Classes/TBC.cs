@@ -10,7 +10,6 @@ using Telegram.Bot.Types.Enums;
 using Telegram.Bot.Types.ReplyMarkups;
 using Zaldevik;
 using Zaldevik.Classes;
-using Zaldevik.Database;
 using System.Drawing;
 
 namespace Zaldevik.Classes
@@ -125,7 +124,7 @@ namespace Zaldevik.Classes
 
             if (dbQuery.Key == CallbackPurchasesAdding.Success)
             {
-                result_message = $"🔸 {who.Name} добавил{(who.Gender == Gender.Female ? "а" : null)} \"{fa.description}\" - {fa.cost.ToTextOfCurrency()}";
+                result_message = $"🔸 {who.Name} добавил{(who.Gender == GenderEnum.Female ? "а" : null)} \"{fa.description}\" - {fa.cost.ToTextOfCurrency()}";
 
                 await DispatcherControls.AddPurchaseStreamDispatcher(dbQuery.Value);
             }
@@ -248,7 +247,7 @@ namespace Zaldevik.Classes
                     result_value = $"{(sum < 0 ? "❗️" : "")}{(sum).ToFormatOfCurrency().ToTextOfCurrency()}";
                 else
                     result_value = $"{(sum < 0 ? "‼️ Рекомендация не соблюдена!" : $"{(sum).ToFormatOfCurrency().ToTextOfCurrency()}")}";
-                return $"{(user.Gender == Gender.Female ? "👩🏻" : "🧔🏻")} {user.Name}: `{result_value}`";
+                return $"{(user.Gender == GenderEnum.Female ? "👩🏻" : "🧔🏻")} {user.Name}: `{result_value}`";
             }
             else
             {
@@ -292,7 +291,7 @@ namespace Zaldevik.Classes
                             if (result.Key == CallbackPurchasesAdding.Success)
                             {
                                 await DispatcherControls.AddPurchaseStreamDispatcher(result.Value);
-                                result_purchase = $"🌈 {who.Name} добавил{(who.Gender == Gender.Female ? "а" : null)} покупку:\n[{irkkt_response.Value.name}]\n[{"IRKKT: " + irkkt_response.Key}]\nСписок товаров [{irkkt_response.Value.sum.ToTextOfCurrency()}]:\n";
+                                result_purchase = $"🌈 {who.Name} добавил{(who.Gender == GenderEnum.Female ? "а" : null)} покупку:\n[{irkkt_response.Value.name}]\n[{"IRKKT: " + irkkt_response.Key}]\nСписок товаров [{irkkt_response.Value.sum.ToTextOfCurrency()}]:\n";
                                 result_for_message = result_purchase;
 
                                 foreach (var item in irkkt_response.Value.items)
@@ -321,7 +320,7 @@ namespace Zaldevik.Classes
                                         if (result.Key == CallbackPurchasesAdding.Success)
                                         {
                                             await DispatcherControls.AddPurchaseStreamDispatcher(result.Value);
-                                            result_purchase = $"🌈 {who.Name} добавил{(who.Gender == Gender.Female ? "а" : null)} покупку:\n[{response.Value.Value.name}]\n[{"❌ IRKKT (неудача): " + irkkt_response.Key}]\nСписок товаров [{response.Value.Value.sum.ToTextOfCurrency()}]:\n";
+                                            result_purchase = $"🌈 {who.Name} добавил{(who.Gender == GenderEnum.Female ? "а" : null)} покупку:\n[{response.Value.Value.name}]\n[{"❌ IRKKT (неудача): " + irkkt_response.Key}]\nСписок товаров [{response.Value.Value.sum.ToTextOfCurrency()}]:\n";
                                             result_for_message = result_purchase;
 
                                             foreach (var item in response.Value.Value.items)
@@ -381,7 +380,7 @@ namespace Zaldevik.Classes
                             await DispatcherControls.AddPurchaseStreamDispatcher(result.Value);
                         }
 
-                        result_purchase = $"🔸 {who.Name} добавил{(who.Gender == Gender.Female ? "а" : null)} покупку [{comment}] - {sum.ToTextOfCurrency()}";
+                        result_purchase = $"🔸 {who.Name} добавил{(who.Gender == GenderEnum.Female ? "а" : null)} покупку [{comment}] - {sum.ToTextOfCurrency()}";
                         result_for_message = result_purchase;
                     }
                     else reason_error = "Не удалось расшифровать формат.";
@@ -518,7 +517,7 @@ namespace Zaldevik.Classes
 
                                                         await DB.AddHistory(user, sum, dt, TypeHistory.Приход);
 
-                                                        string result_of_list = $"{user.Name} добавил{(user.Gender == Gender.Female ? "а" : null)} начисление: {sum.ToTextOfCurrency()}, {comment}";
+                                                        string result_of_list = $"{user.Name} добавил{(user.Gender == GenderEnum.Female ? "а" : null)} начисление: {sum.ToTextOfCurrency()}, {comment}";
 
                                                         if (MySettings.Settings.Users != null && MySettings.Settings.Users.Count() > 0)
                                                         {

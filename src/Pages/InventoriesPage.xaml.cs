@@ -1,7 +1,6 @@
 namespace Zaldevik.Pages
 {
     using Zaldevik.Classes;
-    using Zaldevik.Windows;
     using System;
     using System.Management;
     using System.Threading.Tasks;
