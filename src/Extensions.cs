@@ -34,7 +34,7 @@ namespace Zaldevik
         /// <returns></returns>
         public static double ToFormatOfCurrency(this double value)
         {
-            return GetCurrency(value.ToString());
+            return GetCurrency(value.ToString("0.###############"));
         }
 
         /// <summary>

@@ -408,9 +408,9 @@ namespace Zaldevik.Classes
             return d;
         }
 
-        public static async Task<bool> UpdateSumPurchaseBasedOnAllSumItems_AUTO(int PurchaseId)
+        public static async Task<double?> UpdateSumPurchaseBasedOnAllSumItems_AUTO(int PurchaseId)
         {
-            bool d;
+            double? d;
             try
             {
                 double resultSum = 0;
@@ -433,12 +433,12 @@ namespace Zaldevik.Classes
                     await cmd_update.ExecuteNonQueryAsync();
                 }
                 con.Close();
-                d = true;
+                d = resultSum;
             }
             catch (Exception e)
             {
                 MyDialog.Show(e.Message.ToString(), MyDialogWindow.TypeMyDialog.OK);
-                d = false;
+                d = null;
             }
             return d;
         }

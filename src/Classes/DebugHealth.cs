@@ -181,7 +181,7 @@ namespace Zaldevik.Classes
         }
 
         //Поиск товаров без привязки к покупкам
-        public static async Task CheckPurchasesWithoutItems()
+        public static async Task CheckItemWithoutPurchase()
         {
             // Item1 holds purchase ids, and each Item2 pair maps an item id (Key) to its purchase
             // id (Value). Every item whose purchase id is missing from Item1 is collected and then
@@ -221,7 +221,7 @@ namespace Zaldevik.Classes
         }
 
         //Поиск покупок без привязки к товарам
-        public static async Task CheckItemWithoutPurchase()
+        public static async Task CheckPurchasesWithoutItems()
         {
             // Works in the opposite direction to the item check. Every purchase id that no item
             // pair refers to is collected, whatever kind of purchase it is, and is removed through

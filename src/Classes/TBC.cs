@@ -54,10 +54,10 @@ namespace Zaldevik.Classes
 
                 client = new TelegramBotClient(key);
 
-                var me = await client.GetMeAsync();
-
                 client.OnMessage += BotOnMessageReceived;
                 client.OnCallbackQuery += Client_OnCallbackQuery;
+
+                var me = await client.GetMeAsync();
                 client.StartReceiving();
 
                 return true;

@@ -184,7 +184,7 @@ namespace Zaldevik.Pages
                         if (todouble != null && dt != null && !string.IsNullOrEmpty(NameTextBox.Text))
                         {
                             double sum = (double)todouble;
-                            dt = dt.Value.AddHours(dc.dt.Hour);
+                            dt = dt.Value.Date.AddHours(dc.dt.Hour);
                             dt = dt.Value.AddMinutes(dc.dt.Minute);
                             dt = dt.Value.AddSeconds(dc.dt.Second);
 

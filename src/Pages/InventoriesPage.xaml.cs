@@ -56,6 +56,7 @@ namespace Zaldevik.Pages
             MyCategoryClass _ca = comboBox.SelectedItem as MyCategoryClass;
             MyInventoriesClass _inv = comboBox.DataContext as MyInventoriesClass;
 
+            if (_ca == null) return;
             _inv.IdCategory = _ca.Id;
         }
 

@@ -287,7 +287,7 @@ namespace Zaldevik.Pages
                     if (selected_user == null) return;
                     long selected_userID = (selected_user as User).Id;
                     if (selected_date == null || string.IsNullOrEmpty(NameTextBox.Text)) return;
-                    selected_date = selected_date.Value.AddHours(selected_purchase.dt.Hour).AddMinutes(selected_purchase.dt.Minute).AddSeconds(selected_purchase.dt.Second);
+                    selected_date = selected_date.Value.Date.AddHours(selected_purchase.dt.Hour).AddMinutes(selected_purchase.dt.Minute).AddSeconds(selected_purchase.dt.Second);
                     if (!await DB.UpdatePurchase(selected_purchase.id, selected_date, NameTextBox.Text, selected_userID)) return;
 
                     IsEditBorder.Visibility = Visibility.Visible;
@@ -810,9 +810,11 @@ namespace Zaldevik.Pages
                             Item.sum = newsum;
                             Item.price = newprice;
                             Item.quantity = newquantity;
+                            Item.name = NameTextBox.Text.Trim();
 
-                            var itemsinpurchase = cc.Items.Where(x => x.purchaseid == Item.purchaseid);
-                            double sum = itemsinpurchase.Select(x => x.sum).Sum();
+                            double? sum_indb = await DB.UpdateSumPurchaseBasedOnAllSumItems_AUTO(Item.purchaseid);
+                            if (sum_indb == null) return;
+                            double sum = sum_indb.Value;
 
                             foreach (var item in cc.Purchases)
                             {
@@ -855,15 +857,14 @@ namespace Zaldevik.Pages
                         var selected = (sender as Button).DataContext as ItemClass;
                         if (await DB.DeleteItem(selected.id))
                         {
-                            double sum = 0;
-                            bool _ = false;
+                            double? sum_indb = await DB.UpdateSumPurchaseBasedOnAllSumItems_AUTO(selected.purchaseid);
+                            double sum = sum_indb ?? 0;
+                            bool _ = sum_indb != null;
                             foreach (var item in cc.Purchases)
                             {
                                 if (item.id == selected.purchaseid)
                                 {
-                                    item.items.Remove(selected);
-                                    sum = item.items.Sum(x => x.sum);
-                                    _ = await DB.UpdateSumPurchase(item.id, sum);
+                                    item.items.Remove(item.items.FirstOrDefault(x => x.id == selected.id));
                                     if (_) 
                                     {
                                         foreach (var subitem in item.items)
@@ -936,7 +937,8 @@ namespace Zaldevik.Pages
                         name = NameOfNewObject,
                         purchaseid = s.id,
                         purchasename = s.name,
-                        purchase = s
+                        purchase = s,
+                        PartPurchaseOfUsers = FillPartOfPurchaseClass()
                     };
 
                     int added_item_id = await DB.AddItem(s.id, new_item);
@@ -1259,6 +1261,7 @@ namespace Zaldevik.Pages
                         {
                             item.Visibility = Visibility.Hidden;
                         }
+                        else item.Visibility = Visibility.Visible;
                     }
                     else
                     {
@@ -1746,6 +1749,7 @@ namespace Zaldevik.Pages
                 var combobox = (sender as ComboBox);
                 var item = combobox.DataContext as ItemClass;
                 MyCategoryClass category = combobox.SelectedItem as MyCategoryClass;
+                if (category == null) return;
                 if (!await DB.SaveCategory(item.id, category.Id))
                 {
                     MyDialog.Show("Не удалось сохранить категорию этой покупки, попробуйте еще раз.", MyDialogWindow.TypeMyDialog.OK);

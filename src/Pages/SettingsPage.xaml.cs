@@ -279,6 +279,7 @@ namespace Zaldevik.Pages
             if (openfiledialog.ShowDialog() == true)
             {
                 DispatcherControls.SetPathToBaseDate(openfiledialog.FileName);
+                NeedToRefreshPurchases = NeedToRefreshIncomes = true;
             }
         }
 

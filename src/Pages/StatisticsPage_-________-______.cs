@@ -111,6 +111,7 @@ namespace Zaldevik.Pages
             ss.DeltaSeriesCollection = null;
             ss.OutgoesCategoriesEveryMonthSeriesCollection = null;
             ss.OutgoesCategoriesSeriesCollection = null;
+            ss.AverageIncomesOfUsers = null;
         }
     }
 }

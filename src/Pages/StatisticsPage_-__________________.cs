@@ -231,7 +231,7 @@ namespace Zaldevik.Pages
                     }
                 }
             }
-            ObservableCollection<CategoriesChartClass> _CategoriesChartCollection_EachUser { get; set; }
+            ObservableCollection<CategoriesChartClass> _CategoriesChartCollection_EachUser { get; set; } = new ObservableCollection<CategoriesChartClass>();
 
             public Dictionary<object[], Dictionary<string, double>> IncomesOfUsersDigitsGroupped
             {

@@ -84,6 +84,7 @@ namespace Zaldevik.Tests
             Assert.Equal(-1.23, (-1.239).ToFormatOfCurrency());
             Assert.Equal(0.5, 0.5.ToFormatOfCurrency());
             Assert.Equal(7, 7.0.ToFormatOfCurrency());
+            Assert.Equal(0, (0.1 + 0.2 - 0.3).ToFormatOfCurrency());
 
             Assert.Equal(12.5, "12,5".TryParseToCurrency());
             Assert.Equal(12.5, "12.5".TryParseToCurrency());
