@@ -827,7 +827,6 @@ namespace Zaldevik.Pages
                                     }
                                 }
                             }
-                            if (await DB.UpdateSumPurchase(Item.purchaseid, sum))
                             {
                                 IsEditBorder.Visibility = Visibility.Visible;
                                 IsEditBorder.Background = Brushes.Yellow;
