@@ -404,7 +404,7 @@ namespace Zaldevik.Pages
         {
             if (MySettings.Settings.Users == null)
             {
-                return null;
+                return Task.CompletedTask;
             }
             var series_result = new Dictionary<User, SeriesCollection>();
             
@@ -501,7 +501,7 @@ namespace Zaldevik.Pages
         {
             if (MySettings.Settings.Users == null)
             {
-                return null;
+                return Task.CompletedTask;
             }
             var series_result = new Dictionary<User, SeriesCollection>();
             
