@@ -144,7 +144,7 @@ namespace Zaldevik.Classes
 		{
 			// Gives the type, the note, and the short date and time in brackets, formatted by the
 			// current culture; a null note leaves an empty gap.
-			return string.Format($"{Type} {Note} [{DateTime.ToShortDateString()} {DateTime.ToShortTimeString()}]");
+			return $"{Type} {Note} [{DateTime.ToShortDateString()} {DateTime.ToShortTimeString()}]";
 		}
 
 		#region OnPropertyChanged

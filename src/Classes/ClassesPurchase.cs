@@ -52,7 +52,7 @@ namespace Zaldevik.Classes
 			get
 			{
 				// Gives the payer's name, or null when no users are configured or none matches.
-				return MySettings.Settings.Users.Count > 0 ? DispatcherControls.return_whopaid(whopaid)?.Name : null;
+				return MySettings.Settings.Users != null && MySettings.Settings.Users.Count > 0 ? DispatcherControls.return_whopaid(whopaid)?.Name : null;
             }
 		}
 

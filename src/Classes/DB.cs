@@ -18,7 +18,7 @@ namespace Zaldevik.Classes
             int? d;
             try
             {
-                SqlConnection con = new SqlConnection();
+                using SqlConnection con = new SqlConnection();
                 con.ConnectionString = DB.Conn;
                 con.Open();
                 int id = 0;
@@ -47,7 +47,7 @@ namespace Zaldevik.Classes
             ObservableCollection<InComesClass> d;
             try
             {
-                SqlConnection con = new SqlConnection();
+                using SqlConnection con = new SqlConnection();
                 con.ConnectionString = DB.Conn;
                 con.Open();
                 ObservableCollection<InComesClass> list = new ObservableCollection<InComesClass>();
@@ -100,7 +100,7 @@ namespace Zaldevik.Classes
             bool d;
             try
             {
-                SqlConnection con = new SqlConnection();
+                using SqlConnection con = new SqlConnection();
                 con.ConnectionString = DB.Conn;
                 con.Open();
                 string cmd_str = "UPDATE [Incomes] SET Comment=@Comment,Sum=@Sum,Dt=@Dt WHERE Id=@Id";
@@ -128,7 +128,7 @@ namespace Zaldevik.Classes
             bool d;
             try
             {
-                SqlConnection con = new SqlConnection();
+                using SqlConnection con = new SqlConnection();
                 con.ConnectionString = DB.Conn;
                 con.Open();
                 using (SqlCommand cmd_purchase = new SqlCommand("DELETE FROM [Incomes] WHERE Id=@Id", con))
@@ -171,7 +171,7 @@ namespace Zaldevik.Classes
             ObservableCollection<PurchaseClass> d;
             try
             {
-                SqlConnection con = new SqlConnection();
+                using SqlConnection con = new SqlConnection();
                 con.ConnectionString = DB.Conn;
                 con.Open();
                 ObservableCollection<PurchaseClass> purchases = new System.Collections.ObjectModel.ObservableCollection<PurchaseClass>();
@@ -200,7 +200,7 @@ namespace Zaldevik.Classes
                         {
                             ObservableCollection<ItemClass> items = new ObservableCollection<ItemClass>();
                             #region get items whith this purchase 
-                            SqlConnection con_items = new SqlConnection();
+                            using SqlConnection con_items = new SqlConnection();
                             con_items.ConnectionString = DB.Conn;
                             con_items.Open();
 
@@ -274,7 +274,7 @@ namespace Zaldevik.Classes
             bool d;
             try
             {
-                SqlConnection con = new SqlConnection();
+                using SqlConnection con = new SqlConnection();
                 con.ConnectionString = DB.Conn;
                 con.Open();
                 string cmd_str = "UPDATE [purchases] SET Dt=@Dt,Name=@Name,WhoPaid=@WhoPaid WHERE Id=@Id";
@@ -303,7 +303,7 @@ namespace Zaldevik.Classes
             bool d;
             try
             {
-                SqlConnection con = new SqlConnection();
+                using SqlConnection con = new SqlConnection();
                 con.ConnectionString = DB.Conn;
                 con.Open();
                 string cmd_str = "UPDATE [items] SET Name=@Name,Sum=@Sum,Price=@Price,Quantity=@Quantity WHERE Id=@Id";
@@ -334,7 +334,7 @@ namespace Zaldevik.Classes
             bool d;
             try
             {
-                SqlConnection con = new SqlConnection();
+                using SqlConnection con = new SqlConnection();
                 con.ConnectionString = DB.Conn;
                 con.Open();
 
@@ -361,7 +361,7 @@ namespace Zaldevik.Classes
             bool d;
             try
             {
-                SqlConnection con = new SqlConnection();
+                using SqlConnection con = new SqlConnection();
                 con.ConnectionString = DB.Conn;
                 con.Open();
 
@@ -387,7 +387,7 @@ namespace Zaldevik.Classes
             bool d;
             try
             {
-                SqlConnection con = new SqlConnection();
+                using SqlConnection con = new SqlConnection();
                 con.ConnectionString = DB.Conn;
                 con.Open();
                 using (SqlCommand cmd_item = new SqlCommand("DELETE FROM [items] WHERE Id=@Id", con))
@@ -414,7 +414,7 @@ namespace Zaldevik.Classes
             try
             {
                 double resultSum = 0;
-                SqlConnection con = new SqlConnection();
+                using SqlConnection con = new SqlConnection();
                 con.ConnectionString = DB.Conn;
                 con.Open();
                 using (SqlCommand command = new SqlCommand("SELECT SUM([Sum]) FROM items WHERE PurchaseId = @PurchaseId", con))
@@ -449,7 +449,7 @@ namespace Zaldevik.Classes
             try
             {
                 List<PartOfPurchaseClass> returnlist = new List<PartOfPurchaseClass>();
-                SqlConnection con = new SqlConnection();
+                using SqlConnection con = new SqlConnection();
                 con.ConnectionString = DB.Conn;
                 if (MySettings.Settings.Users != null)
                 {
@@ -496,7 +496,7 @@ namespace Zaldevik.Classes
             bool d;
             try
             {
-                SqlConnection con = new SqlConnection();
+                using SqlConnection con = new SqlConnection();
                 con.ConnectionString = DB.Conn;
                 con.Open();
                 using (SqlCommand cmd_update = new SqlCommand("UPDATE [purchases] SET sum=@sum WHERE Id=@PurchaseId", con))
@@ -522,7 +522,7 @@ namespace Zaldevik.Classes
             int d;
             try
             {
-                SqlConnection con = new SqlConnection();
+                using SqlConnection con = new SqlConnection();
                 con.ConnectionString = DB.Conn;
                 con.Open();
                 using (SqlCommand cmd_purchase = new SqlCommand("INSERT INTO [items] (PurchaseId,Quantity,Name,Price,Sum) VALUES(@PurchaseId,@Quantity,@Name,@Price,@Sum);" +
@@ -552,7 +552,7 @@ namespace Zaldevik.Classes
         /// </summary>
         public static async Task<bool> CheckExistPurchase(DateTime dt, double totalsum)
         {
-            SqlConnection con = new SqlConnection();
+            using SqlConnection con = new SqlConnection();
             con.ConnectionString = DB.Conn;
             using (SqlCommand cmd_check = new SqlCommand("SELECT COUNT(*) from [purchases] where cast(dt as datetime) = cast(@dt as datetime) and sum=@sum", con))
             {
@@ -572,7 +572,7 @@ namespace Zaldevik.Classes
         {
             try
             {
-                SqlConnection con = new SqlConnection();
+                using SqlConnection con = new SqlConnection();
                 con.ConnectionString = DB.Conn;
 
 
@@ -627,6 +627,7 @@ namespace Zaldevik.Classes
                     if (MySettings.Settings.Users != null && MySettings.Settings.Users.Count() == 1)
                     {
                         bool Depend = false;
+                        bool DependAll = true;
 
                         foreach (var it in t.items)
                         {
@@ -642,10 +643,11 @@ namespace Zaldevik.Classes
                                 it.PartPurchaseOfUsers = part;
                                 it.isdepended = true;
                             }
+                            else DependAll = false;
 
                         }
 
-                        if (Depend)
+                        if (Depend && DependAll)
                         {
                             ObservableCollection<PartOfPurchaseClass> part =
                                 new ObservableCollection<PartOfPurchaseClass>()
@@ -680,7 +682,7 @@ namespace Zaldevik.Classes
             bool d;
             try
             {
-                SqlConnection con = new SqlConnection();
+                using SqlConnection con = new SqlConnection();
                 con.ConnectionString = DB.Conn;
                 con.Open();
                 using (SqlCommand cmd_update = new SqlCommand("UPDATE [items] SET purchaseid=@new WHERE purchaseID=@old", con))
@@ -711,18 +713,19 @@ namespace Zaldevik.Classes
             if (PurchaseIDs.Count() > 1)
             {
                 int origin_id = PurchaseIDs[0];
+                isok = true;
 
                 var purchasescut = PurchaseIDs.Skip(1);
                 foreach (var it in purchasescut)
                 {
-                    if (await DB.DeleteOnlyPurchase(it))
+                    if (await DB.ChangeIDPurchaseOfItem(it, origin_id))
                     {
-                        if (await DB.ChangeIDPurchaseOfItem(it, origin_id))
+                        if (!await DB.DeleteOnlyPurchase(it))
                         {
-                            isok = true;
+                            isok = false;
                         }
-                        else { isok = false; }
                     }
+                    else { isok = false; }
                 }
 
             }
@@ -737,7 +740,7 @@ namespace Zaldevik.Classes
             bool d;
             try
             {
-                SqlConnection con = new SqlConnection();
+                using SqlConnection con = new SqlConnection();
                 con.ConnectionString = DB.Conn;
                 con.Open();
                 part = part.Where(x => x.Key.Id != -2);
@@ -769,7 +772,7 @@ namespace Zaldevik.Classes
             bool d;
             try
             {
-                SqlConnection con = new SqlConnection();
+                using SqlConnection con = new SqlConnection();
                 con.ConnectionString = DB.Conn;
                 con.Open();
                 foreach (var it in part)
@@ -800,7 +803,7 @@ namespace Zaldevik.Classes
             Dictionary<int, int> d;
             try
             {
-                SqlConnection con = new SqlConnection();
+                using SqlConnection con = new SqlConnection();
                 con.ConnectionString = DB.Conn;
                 con.Open();
 
@@ -835,7 +838,7 @@ namespace Zaldevik.Classes
         {
             try
             {
-                SqlConnection con = new SqlConnection();
+                using SqlConnection con = new SqlConnection();
                 con.ConnectionString = DB.Conn;
                 con.Open();
 
@@ -857,7 +860,7 @@ namespace Zaldevik.Classes
             Tuple<List<int>, Dictionary<int, int>> d;
             try
             {
-                SqlConnection con = new SqlConnection();
+                using SqlConnection con = new SqlConnection();
                 con.ConnectionString = DB.Conn;
                 con.Open();
 
@@ -907,7 +910,7 @@ namespace Zaldevik.Classes
             bool d;
             try
             {
-                SqlConnection con = new SqlConnection();
+                using SqlConnection con = new SqlConnection();
                 con.ConnectionString = DB.Conn;
                 con.Open();
 
@@ -934,7 +937,7 @@ namespace Zaldevik.Classes
             bool d;
             try
             {
-                SqlConnection con = new SqlConnection();
+                using SqlConnection con = new SqlConnection();
                 con.ConnectionString = DB.Conn;
                 con.Open();
 
@@ -963,7 +966,7 @@ namespace Zaldevik.Classes
             List<HistoryOfTransactionsClass> d;
             try
             {
-                SqlConnection con = new SqlConnection();
+                using SqlConnection con = new SqlConnection();
                 con.ConnectionString = DB.Conn;
                 con.Open();
 
@@ -1010,7 +1013,7 @@ namespace Zaldevik.Classes
             double d;
             try
             {
-                SqlConnection con = new SqlConnection();
+                using SqlConnection con = new SqlConnection();
                 con.ConnectionString = DB.Conn;
                 con.Open();
 
@@ -1046,7 +1049,7 @@ namespace Zaldevik.Classes
             double d;
             try
             {
-                SqlConnection con = new SqlConnection();
+                using SqlConnection con = new SqlConnection();
                 con.ConnectionString = DB.Conn;
                 con.Open();
 
@@ -1078,133 +1081,149 @@ namespace Zaldevik.Classes
 
         public static async Task<ObservableCollection<ItemClass>> SearchItems(DateTime dt, PeriodDate period, TypeSearching type, string searching_text, MyCategoryClass category = null)
         {
-            #region for purchases
-
-            SqlConnection con = new SqlConnection();
-            con.ConnectionString = DB.Conn;
-            con.Open();
-
-            List<PurchaseClass> purchases = new List<PurchaseClass>();
-
-            string textpurchases = "";
-            switch (period)
+            try
             {
-                case PeriodDate.Месяц:
-                    {
-                        textpurchases = "SELECT * FROM [purchases] WHERE MONTH(cast(dt as date)) = MONTH(cast(@dtnow as date)) " +
-                               "AND YEAR(cast(dt as date)) = YEAR(cast(@dtnow as date)) AND IsDepended=1";
+                #region for purchases
 
-                        break;
-                    }
-                case PeriodDate.Год:
-                    {
-                        textpurchases = "SELECT * FROM [purchases] WHERE YEAR(cast(dt as date)) = YEAR(cast(@dtnow as date)) AND IsDepended=1";
+                using SqlConnection con = new SqlConnection();
+                con.ConnectionString = DB.Conn;
+                con.Open();
 
-                        break;
-                    }
-            }
+                List<PurchaseClass> purchases = new List<PurchaseClass>();
 
-            using (SqlCommand cmd_purchase = new SqlCommand(textpurchases, con))
-            {
-                cmd_purchase.Parameters.AddWithValue("@dtnow", dt.Date);
-                using (SqlDataReader reader = await cmd_purchase.ExecuteReaderAsync())
+                string textpurchases = "";
+                switch (period)
                 {
-                    while (await reader.ReadAsync())
-                    {
-                        ObservableCollection<ItemClass> items = new ObservableCollection<ItemClass>();
-
-                        #region get items by purchase
-                        SqlConnection con_items = new SqlConnection();
-                        con_items.ConnectionString = DB.Conn;
-                        con_items.Open();
-
-                        string textitems = "";
-                        switch (type)
+                    case PeriodDate.Месяц:
                         {
-                            case TypeSearching.OnlyText:
-                                {
-                                    textitems = "SELECT * FROM [items] WHERE PurchaseId=@Id AND Name LIKE (N'%' + @Text + N'%')";
-                                    break;
-                                }
-                            case TypeSearching.OnlyCategories:
-                                {
-                                    if (category.Id != -1)
-                                    {
-                                        textitems = "SELECT * FROM [items] WHERE PurchaseId=@Id AND Category=@Category";
-                                    }
-                                    else
-                                    {
-                                        textitems = "SELECT * FROM [items] WHERE PurchaseId=@Id AND Category is NULL";
-                                    }
+                            textpurchases = "SELECT * FROM [purchases] WHERE MONTH(cast(dt as date)) = MONTH(cast(@dtnow as date)) " +
+                                   "AND YEAR(cast(dt as date)) = YEAR(cast(@dtnow as date)) AND IsDepended=1";
 
-                                    break;
-                                }
-                            case TypeSearching.CategoriesAndText:
-                                {
-                                    textitems = "SELECT * FROM [items] WHERE PurchaseId=@Id AND Name LIKE (N'%' + @Text + N'%') AND Category=@Category";
-                                    break;
-                                }
+                            break;
                         }
-
-                        using (SqlCommand cmd_select_items = new SqlCommand(textitems, con_items))
+                    case PeriodDate.Год:
                         {
-                            cmd_select_items.Parameters.AddWithValue("@Id", (int)reader["Id"]);
-                            if (textitems.Contains("@Text"))
-                                cmd_select_items.Parameters.AddWithValue("@Text", searching_text ?? "");
-                            if (textitems.Contains("@Category"))
-                                cmd_select_items.Parameters.AddWithValue("@Category", category.Id);
-                            using (SqlDataReader reader_items = await cmd_select_items.ExecuteReaderAsync())
+                            textpurchases = "SELECT * FROM [purchases] WHERE YEAR(cast(dt as date)) = YEAR(cast(@dtnow as date)) AND IsDepended=1";
+
+                            break;
+                        }
+                }
+
+                using (SqlCommand cmd_purchase = new SqlCommand(textpurchases, con))
+                {
+                    cmd_purchase.Parameters.AddWithValue("@dtnow", dt.Date);
+                    using (SqlDataReader reader = await cmd_purchase.ExecuteReaderAsync())
+                    {
+                        while (await reader.ReadAsync())
+                        {
+                            ObservableCollection<ItemClass> items = new ObservableCollection<ItemClass>();
+
+                            #region get items by purchase
+                            using SqlConnection con_items = new SqlConnection();
+                            con_items.ConnectionString = DB.Conn;
+                            con_items.Open();
+
+                            string textitems = "";
+                            switch (type)
                             {
-                                while (await reader_items.ReadAsync())
-                                {
-                                    items.Add(new ItemClass()
+                                case TypeSearching.OnlyText:
                                     {
-                                        id = (int)reader_items["Id"],
-                                        purchaseid = (int)reader_items["PurchaseId"],
-                                        dt = (DateTime)reader["Dt"],
-                                        quantity = (double)reader_items["Quantity"],
-                                        name = (string)reader_items["Name"],
-                                        price = (double)reader_items["Price"],
-                                        sum = (double)reader_items["Sum"],
-                                        totalsum = (double)reader["Sum"],
-                                        category = await MyCategories.ReturnCategoriesFor_db((reader_items["Category"] == DBNull.Value ? -1
-                                                                                            : (int)reader_items["Category"])),
-                                        setwhopaid = (long)reader["WhoPaid"],
-                                        purchasename = (string)reader["Name"],
-                                        isdepended = ((reader["IsDepended"] == DBNull.Value ? 0 : (int)reader["IsDepended"]) == 0) ? false : true,
-                                        PartPurchaseOfUsers = DB.GetPartPurchaseOfUsers(reader_items),
-                                    });
+                                        textitems = "SELECT * FROM [items] WHERE PurchaseId=@Id AND Name LIKE (N'%' + @Text + N'%')";
+                                        break;
+                                    }
+                                case TypeSearching.OnlyCategories:
+                                    {
+                                        if (category.Id != -1)
+                                        {
+                                            textitems = "SELECT * FROM [items] WHERE PurchaseId=@Id AND Category=@Category";
+                                        }
+                                        else
+                                        {
+                                            textitems = "SELECT * FROM [items] WHERE PurchaseId=@Id AND Category is NULL";
+                                        }
+
+                                        break;
+                                    }
+                                case TypeSearching.CategoriesAndText:
+                                    {
+                                        if (category.Id != -1)
+                                        {
+                                            textitems = "SELECT * FROM [items] WHERE PurchaseId=@Id AND Name LIKE (N'%' + @Text + N'%') AND Category=@Category";
+                                        }
+                                        else
+                                        {
+                                            textitems = "SELECT * FROM [items] WHERE PurchaseId=@Id AND Name LIKE (N'%' + @Text + N'%') AND Category is NULL";
+                                        }
+
+                                        break;
+                                    }
+                            }
+
+                            using (SqlCommand cmd_select_items = new SqlCommand(textitems, con_items))
+                            {
+                                cmd_select_items.Parameters.AddWithValue("@Id", (int)reader["Id"]);
+                                if (textitems.Contains("@Text"))
+                                    cmd_select_items.Parameters.AddWithValue("@Text", searching_text ?? "");
+                                if (textitems.Contains("@Category"))
+                                    cmd_select_items.Parameters.AddWithValue("@Category", category.Id);
+                                using (SqlDataReader reader_items = await cmd_select_items.ExecuteReaderAsync())
+                                {
+                                    while (await reader_items.ReadAsync())
+                                    {
+                                        items.Add(new ItemClass()
+                                        {
+                                            id = (int)reader_items["Id"],
+                                            purchaseid = (int)reader_items["PurchaseId"],
+                                            dt = (DateTime)reader["Dt"],
+                                            quantity = (double)reader_items["Quantity"],
+                                            name = (string)reader_items["Name"],
+                                            price = (double)reader_items["Price"],
+                                            sum = (double)reader_items["Sum"],
+                                            totalsum = (double)reader["Sum"],
+                                            category = await MyCategories.ReturnCategoriesFor_db((reader_items["Category"] == DBNull.Value ? -1
+                                                                                                : (int)reader_items["Category"])),
+                                            setwhopaid = (long)reader["WhoPaid"],
+                                            purchasename = (string)reader["Name"],
+                                            isdepended = ((reader["IsDepended"] == DBNull.Value ? 0 : (int)reader["IsDepended"]) == 0) ? false : true,
+                                            PartPurchaseOfUsers = DB.GetPartPurchaseOfUsers(reader_items),
+                                        });
+                                    }
                                 }
                             }
-                        }
 
-                        con_items.Close();
-                        #endregion
+                            con_items.Close();
+                            #endregion
 
 
-                        if (items != null && items.Count > 0)
-                        {
-                            purchases.Add(new PurchaseClass()
+                            if (items != null && items.Count > 0)
                             {
-                                id = (int)reader["Id"],
-                                setwhopaid = (long)reader["WhoPaid"],
-                                dt = (DateTime)reader["Dt"],
-                                sum = (double)reader["Sum"],
-                                name = (string)reader["Name"],
-                                items = items,
-                                PartPurchaseOfUsers = DB.GetPartPurchaseOfUsers(reader),
-                                isdepended = ((reader["IsDepended"] == DBNull.Value ? 0 : (int)reader["IsDepended"]) == 0) ? false : true,
-                            });
+                                purchases.Add(new PurchaseClass()
+                                {
+                                    id = (int)reader["Id"],
+                                    setwhopaid = (long)reader["WhoPaid"],
+                                    dt = (DateTime)reader["Dt"],
+                                    sum = (double)reader["Sum"],
+                                    name = (string)reader["Name"],
+                                    items = items,
+                                    PartPurchaseOfUsers = DB.GetPartPurchaseOfUsers(reader),
+                                    isdepended = ((reader["IsDepended"] == DBNull.Value ? 0 : (int)reader["IsDepended"]) == 0) ? false : true,
+                                });
+                            }
                         }
                     }
                 }
+
+
+                con.Close();
+                #endregion
+
+                return new ObservableCollection<ItemClass>(purchases.SelectMany(x => x.items));
             }
-
-
-            con.Close();
-            #endregion
-
-            return new ObservableCollection<ItemClass>(purchases.SelectMany(x => x.items));
+            catch (Exception e)
+            {
+                MyDialog.Show(e.Message.ToString(), MyDialogWindow.TypeMyDialog.OK);
+                return null;
+            }
         }
 
 

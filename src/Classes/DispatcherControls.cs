@@ -169,7 +169,7 @@ namespace Zaldevik.Classes
 			{
 				// The purchase joins the visible list only when the page shows the current month;
 				// the counter rises either way.
-				if (PurchasesPage.cc.dateTime.Month == DateTime.Now.Month) PurchasesPage.cc.Purchases.Add(purchase);
+				if (PurchasesPage.cc.dateTime.Month == DateTime.Now.Month && PurchasesPage.cc.dateTime.Year == DateTime.Now.Year) PurchasesPage.cc.Purchases.Add(purchase);
 				NotificationsUpdater.Notifications.CountNewPurchases++; //Увеличение числа покупок внесённых через ТГ
 
 				foreach (Window win in Application.Current.Windows)
@@ -192,7 +192,7 @@ namespace Zaldevik.Classes
 		{
 			await Application.Current.Dispatcher.BeginInvoke(new Action(() =>
 			{
-				if (IncomesPage.ic.dateTime.Month == DateTime.Now.Month) IncomesPage.ic.Incomes.Add(income);
+				if (IncomesPage.ic.dateTime.Month == DateTime.Now.Month && IncomesPage.ic.dateTime.Year == DateTime.Now.Year) IncomesPage.ic.Incomes.Add(income);
 				NotificationsUpdater.Notifications.CountNewIncomes++;
 				foreach (Window win in Application.Current.Windows)
 				{
@@ -220,7 +220,8 @@ namespace Zaldevik.Classes
 		{
 			try
 			{
-				byte[] bytes = await new HttpClient().GetByteArrayAsync(uri);
+				using HttpClient http = new HttpClient();
+				byte[] bytes = await http.GetByteArrayAsync(uri);
 				Image img = new Image();
 				using (MemoryStream ms = new MemoryStream(bytes))
 				{

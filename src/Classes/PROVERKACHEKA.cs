@@ -86,7 +86,7 @@ namespace Zaldevik.Classes
             if (t == null)
                 return new KeyValuePair<string, string>(null,null);
 
-            HttpClient client = new HttpClient();
+            using HttpClient client = new HttpClient();
 
             #region formurlencoded
 
@@ -104,7 +104,7 @@ namespace Zaldevik.Classes
 
             #endregion
 
-            HttpResponseMessage response = await client.PostAsync(
+            using HttpResponseMessage response = await client.PostAsync(
                 "https://proverkacheka.com/api/v1/check/get",
                 formUrlEncodedContent);
 

@@ -141,29 +141,36 @@ namespace Zaldevik.Classes
         {
             try
             {
-                await client.AnswerCallbackQueryAsync(e.CallbackQuery.Id);
+                try
+                {
+                    await client.AnswerCallbackQueryAsync(e.CallbackQuery.Id);
+                }
+                catch (Exception ex)
+                {
+                    Logger.Write(Logger.TypeLogs.TBC, $"Client_OnCallbackQuery: {ex.Message}");
+                    await client.SendTextMessageAsync(e.CallbackQuery.From.Id, ex.Message);
+                }
+
+                var callback = e.CallbackQuery;
+
+                if (callback?.From == null || MySettings.Settings.Users == null || !MySettings.Settings.Users.Any(x => x.Id == callback.From.Id))
+                    return;
+
+                await client.SendChatActionAsync(e.CallbackQuery.From.Id, ChatAction.Typing);
+
+                if (MySettings.Settings.FastAnswersCollection.Count() > 0)
+                    foreach (var fa in MySettings.Settings.FastAnswersCollection)
+                    {
+                        if ((fa.command + "-" + fa.cost.ToString()) == callback.Data)
+                        {
+                            await FA_QueryAddPurchase(callback, fa);
+                        }
+                    }
             }
             catch (Exception ex)
             {
-                Logger.Write(Logger.TypeLogs.TBC, $"Client_OnCallbackQuery: {ex.Message}");
-                await client.SendTextMessageAsync(e.CallbackQuery.From.Id, ex.Message);
+                Logger.Write(Logger.TypeLogs.TBC, $"Client_OnCallbackQuery: {ex}");
             }
-
-            var callback = e.CallbackQuery;
-
-            if (callback?.From == null || MySettings.Settings.Users == null || !MySettings.Settings.Users.Any(x => x.Id == callback.From.Id))
-                return;
-
-            await client.SendChatActionAsync(e.CallbackQuery.From.Id, ChatAction.Typing);
-
-            if (MySettings.Settings.FastAnswersCollection.Count() > 0)
-                foreach (var fa in MySettings.Settings.FastAnswersCollection)
-                {
-                    if ((fa.command + "-" + fa.cost.ToString()) == callback.Data)
-                    {
-                        await FA_QueryAddPurchase(callback, fa);
-                    }
-                }
         }
 
         private static async Task GetStatistics(Telegram.Bot.Types.Message message)
@@ -418,20 +425,20 @@ namespace Zaldevik.Classes
 
                 if (message == null) return;
 
-                await client.SendChatActionAsync(message.Chat, ChatAction.Typing);
-
-                if (MySettings.Settings.Users.Select(x => x.Id).Where(x => x == message.From.Id).Count() == 0)
-                {
-                    if (message.Type == MessageType.Text && message.Text == "/start")
-                        await client.SendTextMessageAsync(message.Chat,
-                                                    $"Привет {message.From.FirstName}!\nТвой ID: ```{message.From.Id}```",
-                                                    parseMode: ParseMode.Markdown);
-
-                    return;
-                }
-
                 try
                 {
+                    await client.SendChatActionAsync(message.Chat, ChatAction.Typing);
+
+                    if (MySettings.Settings.Users.Select(x => x.Id).Where(x => x == message.From.Id).Count() == 0)
+                    {
+                        if (message.Type == MessageType.Text && message.Text == "/start")
+                            await client.SendTextMessageAsync(message.Chat,
+                                                        $"Привет {message.From.FirstName}!\nТвой ID: ```{message.From.Id}```",
+                                                        parseMode: ParseMode.Markdown);
+
+                        return;
+                    }
+
                     switch (message.Type)
                     {
                         case MessageType.Text:
@@ -576,15 +583,18 @@ namespace Zaldevik.Classes
 
                                 var stream = new MemoryStream();
                                 await client.GetInfoAndDownloadFileAsync(file_id.FileId, stream);
+                                stream.Position = 0;
 
                                 System.Drawing.Image img = System.Drawing.Image.FromStream(stream);
 
+                                Bitmap myBitmap = new Bitmap(img);
+
+                                img.Dispose();
                                 stream.Dispose();
                                 stream.Close();
 
-                                Bitmap myBitmap = new Bitmap(img);
-
                                 var result = BarCode.DecodeBarCode(myBitmap);
+                                myBitmap.Dispose();
                                 if (!string.IsNullOrEmpty(result))
                                 {
                                     await TryAddPurchase(message, result);
@@ -602,6 +612,15 @@ namespace Zaldevik.Classes
                 catch (Exception ex)
                 {
                     System.Console.WriteLine(ex.ToString());
+                    Logger.Write(Logger.TypeLogs.TBC, ex.ToString());
+                    try
+                    {
+                        await client.SendTextMessageAsync(message.Chat, $"❌ {ex.Message}");
+                    }
+                    catch (Exception ex_reply)
+                    {
+                        Logger.Write(Logger.TypeLogs.TBC, ex_reply.ToString());
+                    }
                 }
             }
         }

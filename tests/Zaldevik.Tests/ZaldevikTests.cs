@@ -186,5 +186,12 @@ namespace Zaldevik.Tests
                 MySettings.Settings = new SettingsClass();
             }
         }
+
+        [Fact]
+        public void HistoryEntryWithBracesBecomesText()
+        {
+            var entry = new HistoryClass { Type = TypeHistory.Приход, Note = "Скидка {5%}", DateTime = new DateTime(2020, 9, 24, 18, 37, 0) };
+            Assert.StartsWith("Приход Скидка {5%} [", entry.ToString());
+        }
     }
 }
