@@ -19,6 +19,7 @@ namespace Zaldevik
         {
             get
             {
+                _State.Item2?.Dispose();
                 _State = IsExistKey();
                 return _State.Item1;
             }

@@ -24,7 +24,7 @@ namespace Zaldevik
                     res = strarr[0] + _decimalSeparator + strarr[1].Substring(0, strarr[1].Length);
             else
                 res = strarr[0] + _decimalSeparator + "00";
-            return double.Parse(res, NumberStyles.Any, CultureInfo.CurrentCulture);
+            return double.Parse(res, NumberStyles.Any, MySettings.Settings.CultureLanguage);
         }
 
         /// <summary>
@@ -124,8 +124,8 @@ namespace Zaldevik
             //First check for an empty expression
             if (!string.IsNullOrEmpty(text))
             {
-                if (double.TryParse(MySettings.Settings.CultureLanguage.IetfLanguageTag == "ru" ? text.Replace(".", ",") : text, out double result2))
-                    return GetCurrency(text);
+                if (double.TryParse(MySettings.Settings.CultureLanguage.IetfLanguageTag == "ru" ? text.Replace(".", ",") : text, NumberStyles.Float | NumberStyles.AllowThousands, MySettings.Settings.CultureLanguage, out double result2))
+                    return text.Count(c => c == '.' || c == ',') > 1 ? result2.ToFormatOfCurrency() : GetCurrency(text); //several separators: the culture tells the group ones apart
             }
             return null;
         }

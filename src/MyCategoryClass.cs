@@ -26,7 +26,7 @@ namespace Zaldevik
         [JsonIgnore]
         public Viewbox getIcon => NumberOfIcon != 0 ? System.Windows.Application.Current.FindResource("Icon_" + _NumberOfIcon.ToString()) as Viewbox : null;
         private int _NumberOfIcon;
-        public int NumberOfIcon { get { return _NumberOfIcon; } set { if (value != _NumberOfIcon) { _NumberOfIcon = value; NotifyPropertyChanged("getIcon"); } } }
+        public int NumberOfIcon { get { return _NumberOfIcon; } set { if (value != _NumberOfIcon) { _NumberOfIcon = value; NotifyPropertyChanged("NumberOfIcon"); NotifyPropertyChanged("getIcon"); } } }
 
         public event PropertyChangedEventHandler PropertyChanged;
 

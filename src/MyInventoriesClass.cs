@@ -70,7 +70,7 @@ namespace Zaldevik
                                 }
                             }
                         }
-                        else if (_ExpirationDateAfterOpening_Month == 0)
+                        else if (_ExpirationDateAfterOpening_Month == 0 && _ExpirationDate != null)
                         {
                             DateTime _datetime = _ExpirationDate.Value;
                             count = System.Convert.ToInt32(System.Math.Round(((_datetime - DateTime.Now).TotalDays), 0));

@@ -201,7 +201,7 @@ namespace Zaldevik.Pages
                                 IncomeSumGrid.Visibility = Visibility.Hidden;
                                 NameTextBlock.ToolTip = NameTextBox.Text;
                                 NameTextBlock.Text = NameTextBox.Text;
-                                dt_textblock.Text = dt_picker.SelectedDate.Value.ToString("dd MMMM HH:mm:ss");
+                                dt_textblock.Text = dt.Value.ToString("dd MMMM HH:mm:ss");
                                 dc.comment = NameTextBox.Text;
                                 dc.sum = sum;
                                 dc.dt = (DateTime)dt;
@@ -254,7 +254,7 @@ namespace Zaldevik.Pages
             {
                 case "Add":
                     {
-                        if(ic.dateTime.Month == DateTime.Now.Month)
+                        if(ic.dateTime.Month == DateTime.Now.Month && ic.dateTime.Year == DateTime.Now.Year)
                         {
                             ic.dateTime = DateTime.Now;
                         }

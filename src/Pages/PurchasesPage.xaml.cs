@@ -184,9 +184,10 @@ namespace Zaldevik.Pages
         {
             foreach (PurchaseClass purchase in cc.Purchases)
             {
+                if (purchaseid != -1 && purchase.id != purchaseid) continue;
                 foreach(ItemClass item in purchase.items)
                 {
-                    if (item.isdepended == false || MySettings.Settings.Users != null && MySettings.Settings.Users.Count() == 1)
+                    if (item.category == null && (item.isdepended == false || MySettings.Settings.Users != null && MySettings.Settings.Users.Count() == 1))
                     {
                         MyCategoryClass cat = MyCategories.DoPredictionGuess(item.name);
                         if (cat != null)
@@ -453,7 +454,7 @@ namespace Zaldevik.Pages
                     break;
 
                 case "AddPurchase":
-                    if (cc.dateTime.Month == DateTime.Now.Month) cc.dateTime = DateTime.Now;
+                    if (cc.dateTime.Month == DateTime.Now.Month && cc.dateTime.Year == DateTime.Now.Year) cc.dateTime = DateTime.Now;
                     NewPurchaseGrid.Visibility = Visibility.Visible;
                     break;
 
@@ -646,17 +647,19 @@ namespace Zaldevik.Pages
                             if (MyDialog.Show("Вы уверены, что хотите удалить следущие товары:\n" + log, MyDialogWindow.TypeMyDialog.YESNO) == MyDialogWindow.TypeAnswerMyDialog.YES)
                             {
                                 bool IsDelete = false;
+                                var deleted = new List<ItemClass>();
                                 foreach (ItemClass item in itemsenu)
                                 {
-                                    IsDelete = await DB.DeleteItem(item.id);
+                                    if (await DB.DeleteItem(item.id)) deleted.Add(item);
                                 }
+                                IsDelete = deleted.Count > 0;
 
                                 Dictionary<int, double> removed_items = new Dictionary<int, double>();
 
                                 if (IsDelete)
                                 {
                                     bool IsUpdateSumPurchase = false;
-                                    foreach (var item in itemsenu)
+                                    foreach (var item in deleted)
                                     {
                                         double sum = 0;
                                         foreach (var s in cc.Purchases)
@@ -686,7 +689,7 @@ namespace Zaldevik.Pages
                                         {
                                             var RemovedItem = cc.Items.Where(x => x.id == _item.Key).First();
                                             cc.Items.Remove(RemovedItem);
-                                            foreach (var __item in cc.Items)
+                                            foreach (var __item in cc.Items.Where(x => x.purchaseid == RemovedItem.purchaseid))
                                             {
                                                 __item.totalsum = _item.Value;
                                             }
@@ -878,7 +881,7 @@ namespace Zaldevik.Pages
                             if (_)
                             {
                                 cc.Items.Remove(selected);
-                                foreach (var item in cc.Items)
+                                foreach (var item in cc.Items.Where(x => x.purchaseid == selected.purchaseid))
                                 {
                                     item.totalsum = sum;
                                 }

@@ -125,6 +125,15 @@ namespace Zaldevik.Pages
                                         }
                                     }
                                 }
+                                //a month with only incomes or only expenses
+                                foreach (var income_month in incomes_user.Value.Where(x => !outgoes_user.Value.ContainsKey(x.Key)))
+                                {
+                                    qq2.Add(income_month.Key, income_month.Value);
+                                }
+                                foreach (var outgoes_month in outgoes_user.Value.Where(x => !incomes_user.Value.ContainsKey(x.Key)))
+                                {
+                                    qq2.Add(outgoes_month.Key, -outgoes_month.Value);
+                                }
 
                                 delta_dictionary.Add(incomes_user.Key, qq2);
                             }

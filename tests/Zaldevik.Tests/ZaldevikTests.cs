@@ -91,6 +91,22 @@ namespace Zaldevik.Tests
             Assert.Equal(7.12, "7,129".TryParseToCurrency());
             Assert.Null("abc".TryParseToCurrency());
             Assert.Null("".TryParseToCurrency());
+
+            // a culture chosen in the settings before the thread takes it; then a group separator
+            CultureInfo ru = MySettings.Settings.CultureLanguage;
+            MySettings.Settings.CultureLanguage = new CultureInfo("en-US");
+            try
+            {
+                Assert.Equal(12.5, "12,5".TryParseToCurrency());
+                Assert.Equal(12.5, "12.5".TryParseToCurrency());
+                Thread.CurrentThread.CurrentCulture = MySettings.Settings.CultureLanguage;
+                Assert.Equal(1234.56, "1,234.56".TryParseToCurrency());
+            }
+            finally
+            {
+                MySettings.Settings.CultureLanguage = ru;
+                Thread.CurrentThread.CurrentCulture = ru;
+            }
         }
 
         [Fact]
