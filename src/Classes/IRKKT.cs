@@ -21,7 +21,7 @@ namespace Zaldevik.Classes
         {
             try
             {
-                HttpClient client = new HttpClient();
+                using HttpClient client = new HttpClient();
                 client.DefaultRequestHeaders.Add("Device-OS", "Android");
                 client.DefaultRequestHeaders.Add("Device-Id", device_id);
                 client.DefaultRequestHeaders.Add("clientVersion", "2.9.0");
