@@ -101,7 +101,7 @@ namespace Zaldevik.Pages
             if(ic.Incomes != null && ic.Incomes.Count() > 0)
             {
                 var r =ic.Incomes.GroupBy(x => x.getwhopaid)
-                        .Select(x => new a<User, double>(x.Key, x.Sum(y => y.sum).ToFormatOfCurrency()));
+                        .Select(x => new ObservableKeyValuePair<User, double>(x.Key, x.Sum(y => y.sum).ToFormatOfCurrency()));
                 ShortStatItemsControl.ItemsSource = r;
 
                 SummarySumLabel.Content = ic.Incomes.Sum(x => x.sum).ToFormatOfCurrency();

@@ -9,9 +9,9 @@ using System.Runtime.CompilerServices;
 
 namespace Zaldevik.Classes
 {
-    public class a<TKey, TValue> : INotifyPropertyChanged
+    public class ObservableKeyValuePair<TKey, TValue> : INotifyPropertyChanged
     {
-        public a(TKey key, TValue value)
+        public ObservableKeyValuePair(TKey key, TValue value)
         {
             _Key = key;
             _Value = value;
