@@ -31,7 +31,7 @@ namespace Zaldevik
             // Freezing makes the brush immutable, so it can be shared and used from any thread.
             b.Freeze();
 
-            return (Brush)b;
+            return b;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

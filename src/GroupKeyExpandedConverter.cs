@@ -22,21 +22,16 @@ namespace Zaldevik
                 int? modifiedPurchaseId = PurchasesPage.cc.LastModifiedPurchaseId;
                 foreach (PurchaseClass purchaseClass in source.Cast<PurchaseClass>())
                 {
-                    if (modifiedPurchaseId.HasValue)
+                    if (modifiedPurchaseId == purchaseClass.id)
                     {
-                        int? nullable = modifiedPurchaseId;
-                        int id = purchaseClass.id;
-                        if ((nullable.GetValueOrDefault() == id ? (nullable.HasValue ? 1 : 0) : 0) != 0)
-                        {
-                            PurchasesPage.cc.LastModifiedPurchaseId = new int?();
-                            return (object)true;
-                        }
+                        PurchasesPage.cc.LastModifiedPurchaseId = null;
+                        return true;
                     }
                     if (!purchaseClass.isdepended)
-                        return (object)true;
+                        return true;
                 }
             }
-            return (object)false;
+            return false;
         }
 
         public object ConvertBack(
@@ -45,7 +40,7 @@ namespace Zaldevik
           object parameter,
           CultureInfo culture)
         {
-            return (object)null;
+            return null;
         }
     }
 }

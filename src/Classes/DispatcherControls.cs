@@ -60,7 +60,7 @@ namespace Zaldevik.Classes
 					}
 					if (args.Button == System.Windows.Forms.MouseButtons.Right)
 					{
-						ContextMenu menu = (ContextMenu)Application.Current.MainWindow.FindResource("ContextMenuNotify") as ContextMenu;
+						ContextMenu menu = Application.Current.MainWindow.FindResource("ContextMenuNotify") as ContextMenu;
 						menu.IsOpen = true;
 					}
 				};

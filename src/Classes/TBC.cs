@@ -57,7 +57,7 @@ namespace Zaldevik.Classes
                 client.OnMessage += BotOnMessageReceived;
                 client.OnCallbackQuery += Client_OnCallbackQuery;
 
-                var me = await client.GetMeAsync();
+                await client.GetMeAsync();
                 client.StartReceiving();
 
                 return true;
@@ -237,7 +237,7 @@ namespace Zaldevik.Classes
 
             var sum_incomes_and_purchases_day_value = remains.Sum(x => x.Value) / remaining_month_days;
             sb.AppendLine($"{GetTextFormatUserStatistics(null, sum_incomes_and_purchases_day_value, "💠 Совместные", true)}");
-            sb.AppendLine($"{GetTextFormatUserStatistics(null, (double)remain_total / (double)remaining_month_days, "⚠️ Совместные (+ нерассч.)", true)}");
+            sb.AppendLine($"{GetTextFormatUserStatistics(null, remain_total / remaining_month_days, "⚠️ Совместные (+ нерассч.)", true)}");
 
             await client.SendTextMessageAsync(message.Chat.Id,
                                $"{sb.ToString()}",
@@ -400,12 +400,12 @@ namespace Zaldevik.Classes
                 case CallbackPurchasesAdding.AlreadyExist:
                     await client.SendTextMessageAsync(message.Chat,
                         $"❌ По этому коду уже была ранее добавлена покупка.",
-                        replyToMessageId: (int)message.MessageId);
+                        replyToMessageId: message.MessageId);
                     break;
                 case CallbackPurchasesAdding.Error:
                     await client.SendTextMessageAsync(message.Chat,
                         $"❌ Не удалось добавить покупку.\nКоды:\n" + reason_error,
-                        replyToMessageId: (int)message.MessageId);
+                        replyToMessageId: message.MessageId);
                     break;
                 case CallbackPurchasesAdding.Success:
                     await SendMessageToAllUsers(result_for_message);

@@ -232,7 +232,7 @@ namespace Zaldevik.Pages
 
         private void IncomesListView_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            var selecteditems = ((ListView)sender).SelectedItems as System.Collections.IList;
+            var selecteditems = ((ListView)sender).SelectedItems;
             if (selecteditems != null && selecteditems.Count > 1)
             {
                 var query = selecteditems.Cast<InComesClass>();

@@ -1541,7 +1541,7 @@ namespace Zaldevik.Pages
             int count_all = cc.Purchases.Count();
             double sum_allpurchasesmonth = cc.Purchases.Select(x => x.sum).Sum();
             double sum_depended = undepended.Select(x => x.sum).Sum();
-            var values = new double?[] { (double?)count_undepended, (double?)count_all, (double?)sum_depended, (double?)sum_allpurchasesmonth };
+            var values = new double?[] { count_undepended, count_all, sum_depended, sum_allpurchasesmonth };
             MiniStatPanelGrid.DataContext = values;
         }
         private async void ShowNotfiyTextBlockOfNewPurchaseGridControl(string text)

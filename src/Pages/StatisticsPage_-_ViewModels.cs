@@ -32,7 +32,7 @@ namespace Zaldevik.Pages
                 }
                 set
                 {
-                    if ((object)value != (object)_Key)
+                    if (value != _Key)
                     {
                         _Key = value;
                         NotifyPropertyChanged(nameof(Key));
