@@ -15,7 +15,6 @@ namespace Zaldevik.Classes
 
         public static async Task<int?> AddInCome(InComesClass t)
         {
-            int? d;
             try
             {
                 using SqlConnection con = new SqlConnection();
@@ -32,19 +31,17 @@ namespace Zaldevik.Classes
                     id = (int)await cmd_purchase.ExecuteScalarAsync();
                 }
                 con.Close();
-                d = new int?(id);
+                return id;
             }
             catch (Exception e)
             {
                 MyDialog.Show(e.Message.ToString(), MyDialogWindow.TypeMyDialog.OK);
-                d = new int?();
+                return null;
             }
-            return d;
         }
 
         public static async Task<ObservableCollection<InComesClass>> GetInComes(DateTime dt, PeriodDate type)
         {
-            ObservableCollection<InComesClass> d;
             try
             {
                 using SqlConnection con = new SqlConnection();
@@ -84,20 +81,18 @@ namespace Zaldevik.Classes
                     }
                 }
                 con.Close();
-                d = list;
+                return list;
             }
             catch (Exception e)
             {
                 MyDialog.Show(e.Message.ToString(), MyDialogWindow.TypeMyDialog.OK);
-                d = null;
+                return null;
             }
-            return d;
         }
 
 
         public static async Task<bool> UpdateIncome(int id, string comment, double sum, DateTime dt)
         {
-            bool d;
             try
             {
                 using SqlConnection con = new SqlConnection();
@@ -113,19 +108,17 @@ namespace Zaldevik.Classes
                     await cmd_update.ExecuteNonQueryAsync();
                 }
                 con.Close();
-                d = true;
+                return true;
             }
             catch (Exception e)
             {
                 MyDialog.Show(e.Message.ToString(), MyDialogWindow.TypeMyDialog.OK);
-                d = false;
+                return false;
             }
-            return d;
         }
 
         public static async Task<bool> DeleteIncome(int id)
         {
-            bool d;
             try
             {
                 using SqlConnection con = new SqlConnection();
@@ -137,14 +130,13 @@ namespace Zaldevik.Classes
                     await cmd_purchase.ExecuteNonQueryAsync();
                 }
                 con.Close();
-                d = true;
+                return true;
             }
             catch (Exception e)
             {
                 MyDialog.Show(e.Message.ToString(), MyDialogWindow.TypeMyDialog.OK);
-                d = false;
+                return false;
             }
-            return d;
         }
 
 
@@ -168,7 +160,6 @@ namespace Zaldevik.Classes
 
         public static async Task<ObservableCollection<PurchaseClass>> GetPurchases(DateTime dt, PeriodDate period)
         {
-            ObservableCollection<PurchaseClass> d;
             try
             {
                 using SqlConnection con = new SqlConnection();
@@ -259,19 +250,17 @@ namespace Zaldevik.Classes
 
 
                 con.Close();
-                d = purchases;
+                return purchases;
             }
             catch (Exception ex)
             {
                 MyDialog.Show(ex.Message.ToString(), MyDialogWindow.TypeMyDialog.OK);
-                d = null;
+                return null;
             }
-            return d;
         }
 
         public static async Task<bool> UpdatePurchase(int id, DateTime? dt, string Name, long whopaid)
         {
-            bool d;
             try
             {
                 using SqlConnection con = new SqlConnection();
@@ -287,20 +276,18 @@ namespace Zaldevik.Classes
                     await cmd_update.ExecuteNonQueryAsync();
                 }
                 con.Close();
-                d = true;
+                return true;
             }
             catch (Exception e)
             {
                 MyDialog.Show(e.Message.ToString(), MyDialogWindow.TypeMyDialog.OK);
-                d = false;
+                return false;
             }
-            return d;
         }
 
 
         public static async Task<bool> UpdateItem(int id, string Name, double price, double quantity, double Sum)
         {
-            bool d;
             try
             {
                 using SqlConnection con = new SqlConnection();
@@ -317,21 +304,19 @@ namespace Zaldevik.Classes
                     await cmd_update.ExecuteNonQueryAsync();
                 }
                 con.Close();
-                d = true;
+                return true;
             }
             catch (Exception e)
             {
                 MyDialog.Show(e.Message.ToString(), MyDialogWindow.TypeMyDialog.OK);
-                d = false;
+                return false;
             }
-            return d;
         }
 
 
 
         public static async Task<bool> DeletePurchaseWithItems(int id)
         {
-            bool d;
             try
             {
                 using SqlConnection con = new SqlConnection();
@@ -346,19 +331,17 @@ namespace Zaldevik.Classes
 
                 con.Close();
 
-                d = true;
+                return true;
             }
             catch (Exception e)
             {
                 MyDialog.Show(e.Message.ToString(), MyDialogWindow.TypeMyDialog.OK);
-                d = false;
+                return false;
             }
-            return d;
         }
 
         public static async Task<bool> DeleteOnlyPurchase(int id)
         {
-            bool d;
             try
             {
                 using SqlConnection con = new SqlConnection();
@@ -373,18 +356,16 @@ namespace Zaldevik.Classes
 
                 con.Close();
 
-                d = true;
+                return true;
             }
             catch (Exception e)
             {
                 MyDialog.Show(e.Message.ToString(), MyDialogWindow.TypeMyDialog.OK);
-                d = false;
+                return false;
             }
-            return d;
         }
         public static async Task<bool> DeleteItem(int id)
         {
-            bool d;
             try
             {
                 using SqlConnection con = new SqlConnection();
@@ -398,19 +379,17 @@ namespace Zaldevik.Classes
 
                 con.Close();
 
-                d = true;
+                return true;
             }
             catch (Exception e)
             {
                 MyDialog.Show(e.Message.ToString(), MyDialogWindow.TypeMyDialog.OK);
-                d = false;
+                return false;
             }
-            return d;
         }
 
         public static async Task<double?> UpdateSumPurchaseBasedOnAllSumItems_AUTO(int PurchaseId)
         {
-            double? d;
             try
             {
                 double resultSum = 0;
@@ -433,19 +412,17 @@ namespace Zaldevik.Classes
                     await cmd_update.ExecuteNonQueryAsync();
                 }
                 con.Close();
-                d = resultSum;
+                return resultSum;
             }
             catch (Exception e)
             {
                 MyDialog.Show(e.Message.ToString(), MyDialogWindow.TypeMyDialog.OK);
-                d = null;
+                return null;
             }
-            return d;
         }
 
         public static async Task<List<PartOfPurchaseClass>> UpdatePartSumPurchaseOfUsers(int PurchaseId)
         {
-            List<PartOfPurchaseClass> d;
             try
             {
                 List<PartOfPurchaseClass> returnlist = new List<PartOfPurchaseClass>();
@@ -481,19 +458,17 @@ namespace Zaldevik.Classes
                     con.Close();
                 }
 
-                d = returnlist;
+                return returnlist;
             }
             catch (Exception e)
             {
                 MyDialog.Show(e.Message.ToString(), MyDialogWindow.TypeMyDialog.OK);
-                d = null;
+                return null;
             }
-            return d;
         }
 
         public static async Task<bool> UpdateSumPurchase(int PurchaseId, double sum)
         {
-            bool d;
             try
             {
                 using SqlConnection con = new SqlConnection();
@@ -506,20 +481,18 @@ namespace Zaldevik.Classes
                     await cmd_update.ExecuteNonQueryAsync();
                 }
                 con.Close();
-                d = true;
+                return true;
             }
             catch (Exception e)
             {
                 MyDialog.Show(e.Message.ToString(), MyDialogWindow.TypeMyDialog.OK);
-                d = false;
+                return false;
             }
-            return d;
         }
 
         public static async Task<int> AddItem(int purchaseid, ItemClass t)
         {
             int result = -1;
-            int d;
             try
             {
                 using SqlConnection con = new SqlConnection();
@@ -537,14 +510,13 @@ namespace Zaldevik.Classes
                     result = (int)val;
                 }
                 con.Close();
-                d = result;
+                return result;
             }
             catch (Exception e)
             {
                 MyDialog.Show(e.Message.ToString(), MyDialogWindow.TypeMyDialog.OK);
-                d = result;
+                return result;
             }
-            return d;
         }
 
         /// <summary>
@@ -679,7 +651,6 @@ namespace Zaldevik.Classes
         /// </summary>
         private static async Task<bool> ChangeIDPurchaseOfItem(int old_PurchaseID, int new_PurchaseID)
         {
-            bool d;
             try
             {
                 using SqlConnection con = new SqlConnection();
@@ -692,14 +663,13 @@ namespace Zaldevik.Classes
                     await cmd_update.ExecuteNonQueryAsync();
                 }
                 con.Close();
-                d = true;
+                return true;
             }
             catch (Exception e)
             {
                 MyDialog.Show(e.Message.ToString(), MyDialogWindow.TypeMyDialog.OK);
-                d = false;
+                return false;
             }
-            return d;
         }
 
         /// <summary>
@@ -737,7 +707,6 @@ namespace Zaldevik.Classes
 
         public static async Task<bool> DependItems(int Id, IEnumerable<PartOfPurchaseClass> part)
         {
-            bool d;
             try
             {
                 using SqlConnection con = new SqlConnection();
@@ -757,19 +726,17 @@ namespace Zaldevik.Classes
                 }
 
                 con.Close();
-                d = true;
+                return true;
             }
             catch (Exception e)
             {
                 MyDialog.Show(e.Message.ToString(), MyDialogWindow.TypeMyDialog.OK);
-                d = false;
+                return false;
             }
-            return d;
         }
 
         public static async Task<bool> DependPurchase(int Id, IEnumerable<PartOfPurchaseClass> part)
         {
-            bool d;
             try
             {
                 using SqlConnection con = new SqlConnection();
@@ -788,19 +755,17 @@ namespace Zaldevik.Classes
                 }
 
                 con.Close();
-                d = true;
+                return true;
             }
             catch (Exception e)
             {
                 MyDialog.Show(e.Message.ToString(), MyDialogWindow.TypeMyDialog.OK);
-                d = false;
+                return false;
             }
-            return d;
         }
 
         public static async Task<Dictionary<int, int>> GetAllItemsForCheckCategories()
         {
-            Dictionary<int, int> d;
             try
             {
                 using SqlConnection con = new SqlConnection();
@@ -824,14 +789,13 @@ namespace Zaldevik.Classes
                 }
 
                 con.Close();
-                d = list;
+                return list;
             }
             catch (Exception e)
             {
                 MyDialog.Show(e.Message.ToString(), MyDialogWindow.TypeMyDialog.OK);
-                d = null;
+                return null;
             }
-            return d;
         }
 
         public static async Task UndefindedToNull(int id)
@@ -857,7 +821,6 @@ namespace Zaldevik.Classes
         }
         public static async Task<Tuple<List<int>, Dictionary<int, int>>> GetAllPurchaseAndItems()
         {
-            Tuple<List<int>, Dictionary<int, int>> d;
             try
             {
                 using SqlConnection con = new SqlConnection();
@@ -895,19 +858,17 @@ namespace Zaldevik.Classes
 
                 con.Close();
 
-                d = Tuple.Create(list_purchases, list_items);
+                return Tuple.Create(list_purchases, list_items);
             }
             catch (Exception e)
             {
                 MyDialog.Show(e.Message.ToString(), MyDialogWindow.TypeMyDialog.OK);
-                d = null;
+                return null;
             }
-            return d;
         }
 
         public static async Task<bool> SaveCategory(int Id, int category)
         {
-            bool d;
             try
             {
                 using SqlConnection con = new SqlConnection();
@@ -922,19 +883,17 @@ namespace Zaldevik.Classes
                 }
 
                 con.Close();
-                d = true;
+                return true;
             }
             catch (Exception e)
             {
                 MyDialog.Show(e.Message.ToString(), MyDialogWindow.TypeMyDialog.OK);
-                d = false;
+                return false;
             }
-            return d;
         }
 
         public static async Task<bool> AddHistory(User who, double sum, DateTime dt, TypeHistory type)
         {
-            bool d;
             try
             {
                 using SqlConnection con = new SqlConnection();
@@ -951,19 +910,17 @@ namespace Zaldevik.Classes
                 }
 
                 con.Close();
-                d = true;
+                return true;
             }
             catch (Exception e)
             {
                 MyDialog.Show(e.ToString(), MyDialogWindow.TypeMyDialog.OK);
-                d = false;
+                return false;
             }
-            return d;
         }
 
         public static async Task<List<HistoryOfTransactionsClass>> GetHistory(int lastcount)
         {
-            List<HistoryOfTransactionsClass> d;
             try
             {
                 using SqlConnection con = new SqlConnection();
@@ -997,20 +954,18 @@ namespace Zaldevik.Classes
                 }
 
                 con.Close();
-                d = list;
+                return list;
             }
             catch (Exception e)
             {
                 MyDialog.Show(e.ToString(), MyDialogWindow.TypeMyDialog.OK);
-                d = null;
+                return null;
             }
-            return d;
         }
 
         public static async Task<double> GetSumPurchasesYearOfUser(DateTime dt, long id)
         {
             double result = -1;
-            double d;
             try
             {
                 using SqlConnection con = new SqlConnection();
@@ -1033,20 +988,18 @@ namespace Zaldevik.Classes
 
                 con.Close();
 
-                d = result;
+                return result;
             }
             catch (Exception e)
             {
                 MyDialog.Show(e.Message.ToString(), MyDialogWindow.TypeMyDialog.OK);
-                d = result;
+                return result;
             }
-            return d;
         }
 
         public static async Task<double> GetSumIncomesYearOfUser(DateTime dt, long id)
         {
             double result = -1;
-            double d;
             try
             {
                 using SqlConnection con = new SqlConnection();
@@ -1069,14 +1022,13 @@ namespace Zaldevik.Classes
 
                 con.Close();
 
-                d = result;
+                return result;
             }
             catch (Exception e)
             {
                 MyDialog.Show(e.Message.ToString(), MyDialogWindow.TypeMyDialog.OK);
-                d = result;
+                return result;
             }
-            return d;
         }
 
         public static async Task<ObservableCollection<ItemClass>> SearchItems(DateTime dt, PeriodDate period, TypeSearching type, string searching_text, MyCategoryClass category = null)
