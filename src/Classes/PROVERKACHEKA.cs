@@ -38,7 +38,7 @@ namespace Zaldevik.Classes
             string pureI = "";
             string pureFp = "";
             string pureN = "";
-            double pureS_Сurrency = 0.0;
+            double pureS_Currency = 0.0;
             foreach (string item in katrsplited)
             {
                 if (item.StartsWith("t="))
@@ -63,7 +63,7 @@ namespace Zaldevik.Classes
 
             double? parsedS = pureS.TryParseToCurrency();
             if (parsedS.HasValue)
-                pureS_Сurrency = parsedS.Value;
+                pureS_Currency = parsedS.Value;
             else
             {
                 return null;
@@ -76,7 +76,7 @@ namespace Zaldevik.Classes
                 fn = pureFn,
                 fp = pureFp,
                 n = pureN,
-                s = pureS_Сurrency
+                s = pureS_Currency
             };
 
             #endregion

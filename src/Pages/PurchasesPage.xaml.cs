@@ -861,13 +861,13 @@ namespace Zaldevik.Pages
                         {
                             double? sum_indb = await DB.UpdateSumPurchaseBasedOnAllSumItems_AUTO(selected.purchaseid);
                             double sum = sum_indb ?? 0;
-                            bool _ = sum_indb != null;
+                            bool sum_updated = sum_indb != null;
                             foreach (var item in cc.Purchases)
                             {
                                 if (item.id == selected.purchaseid)
                                 {
                                     item.items.Remove(item.items.FirstOrDefault(x => x.id == selected.id));
-                                    if (_) 
+                                    if (sum_updated) 
                                     {
                                         foreach (var subitem in item.items)
                                         {
@@ -878,7 +878,7 @@ namespace Zaldevik.Pages
                                     
                                 }
                             }
-                            if (_)
+                            if (sum_updated)
                             {
                                 cc.Items.Remove(selected);
                                 foreach (var item in cc.Items.Where(x => x.purchaseid == selected.purchaseid))

@@ -23,16 +23,16 @@ namespace Zaldevik.Pages
                         .X((value, index) => value.month)
                         .Y(value => value.value);
 
-                var qq = list_incomes
+                var incomes_of_users = list_incomes
                     .Where(x => x.getwhopaid != null)
                     .GroupBy(x => x.getwhopaid)
                     .Select(x => new { User = x.Key, List = x.ToList().GroupBy(x2 => x2.dt.Month).Select(x2 => new { Month = x2.Key, Sum = x2.Sum(x3 => x3.sum) }).ToDictionary(t => t.Month, t => t.Sum.ToFormatOfCurrency()) }).ToDictionary(x => x.User, x => x.List);
                 
-                this.Incomes_Dictionary = qq;
+                this.Incomes_Dictionary = incomes_of_users;
 
                 SeriesCollection series_incomes = new SeriesCollection(customModel);
 
-                foreach (var incomes in qq)
+                foreach (var incomes in incomes_of_users)
                 {
                     LineSeries series = GetLinesSeriesChart(incomes.Key, incomes.Value);
                     if (series != null)
@@ -58,7 +58,7 @@ namespace Zaldevik.Pages
         {
             if (list_purchases != null && list_purchases.Count() > 0)
             {
-                var qq = list_purchases.GroupBy(x => x.dt.Month).
+                var outgoes_of_users = list_purchases.GroupBy(x => x.dt.Month).
                         SelectMany(x => x.SelectMany(y => y.PartPurchaseOfUsers, (parent, child) => new { Month = parent.dt.Month, Key = child.Key, Value = child.Value })).
                         GroupBy(x => x.Key).
                         ToDictionary(x => x.Key, x2 => x2.GroupBy(x3 => x3.Month).ToDictionary(y3 => y3.Key, y2 => y2.Sum(y => y.Value).ToFormatOfCurrency()));
@@ -67,11 +67,11 @@ namespace Zaldevik.Pages
                         .X((value, index) => value.month)
                         .Y(value => value.value);
 
-                this.Outgoes_Dictionary = qq;
+                this.Outgoes_Dictionary = outgoes_of_users;
 
                 SeriesCollection series_outgoes = new SeriesCollection(customModel);
 
-                foreach (var outgoes in qq)
+                foreach (var outgoes in outgoes_of_users)
                 {
                     LineSeries series = GetLinesSeriesChart(outgoes.Key, outgoes.Value);
                     if (series != null)
@@ -113,7 +113,7 @@ namespace Zaldevik.Pages
                         {
                             if (incomes_user.Key == outgoes_user.Key)
                             {
-                                var qq2 = new Dictionary<int, double>();
+                                var delta_months = new Dictionary<int, double>();
 
                                 foreach (var income_month in incomes_user.Value)
                                 {
@@ -121,21 +121,21 @@ namespace Zaldevik.Pages
                                     {
                                         if (income_month.Key == outgoes_month.Key)
                                         {
-                                            qq2.Add(income_month.Key, Extensions.ToFormatOfCurrency(income_month.Value - outgoes_month.Value));
+                                            delta_months.Add(income_month.Key, Extensions.ToFormatOfCurrency(income_month.Value - outgoes_month.Value));
                                         }
                                     }
                                 }
                                 //a month with only incomes or only expenses
                                 foreach (var income_month in incomes_user.Value.Where(x => !outgoes_user.Value.ContainsKey(x.Key)))
                                 {
-                                    qq2.Add(income_month.Key, income_month.Value);
+                                    delta_months.Add(income_month.Key, income_month.Value);
                                 }
                                 foreach (var outgoes_month in outgoes_user.Value.Where(x => !incomes_user.Value.ContainsKey(x.Key)))
                                 {
-                                    qq2.Add(outgoes_month.Key, -outgoes_month.Value);
+                                    delta_months.Add(outgoes_month.Key, -outgoes_month.Value);
                                 }
 
-                                delta_dictionary.Add(incomes_user.Key, qq2);
+                                delta_dictionary.Add(incomes_user.Key, delta_months);
                             }
                         }
                     }
@@ -171,17 +171,17 @@ namespace Zaldevik.Pages
                 listMonths.Add(i);
             }
 
-            var qqqq = new ChartValues<Wpf.CartesianChart.CustomTooltipAndLegend.SimpleViewModel>();
+            var values = new ChartValues<Wpf.CartesianChart.CustomTooltipAndLegend.SimpleViewModel>();
             foreach (int month in listMonths)
             {
-                double qq = list
+                double month_sum = list
                     .Where(x => x.Key == month)
                     .Sum(x => x.Value);
 
-                qqqq.Add(new Wpf.CartesianChart.CustomTooltipAndLegend.SimpleViewModel()
+                values.Add(new Wpf.CartesianChart.CustomTooltipAndLegend.SimpleViewModel()
                 {
                     user = who,
-                    value = qq,
+                    value = month_sum,
                     month = month,
                 });
             }
@@ -191,7 +191,7 @@ namespace Zaldevik.Pages
             LineSeries series = new LineSeries()
             {
                 Title = who.Name,
-                Values = qqqq,
+                Values = values,
                 Fill = brush,
 
             };
@@ -213,16 +213,16 @@ namespace Zaldevik.Pages
             }
 
 
-            var qqqq = new ChartValues<Wpf.CartesianChart.CustomTooltipAndLegend.SimpleViewModel>();
+            var values = new ChartValues<Wpf.CartesianChart.CustomTooltipAndLegend.SimpleViewModel>();
             foreach (int month in listMonths)
             {
-                double qq = list
+                double month_sum = list
                     .Where(x => x.Key == month)
                     .Sum(x => x.Value);
-                qqqq.Add(new Wpf.CartesianChart.CustomTooltipAndLegend.SimpleViewModel()
+                values.Add(new Wpf.CartesianChart.CustomTooltipAndLegend.SimpleViewModel()
                 {
                     user = who,
-                    value = qq,
+                    value = month_sum,
                     month = month,
                 });
             }
@@ -232,7 +232,7 @@ namespace Zaldevik.Pages
             ColumnSeries series = new ColumnSeries()
             {
                 Title = who.Name,
-                Values = qqqq,
+                Values = values,
                 Fill = brush,
             };
             series.Stroke = new System.Windows.Media.SolidColorBrush(who.Color ?? System.Windows.Media.Colors.Gray);
@@ -337,7 +337,7 @@ namespace Zaldevik.Pages
                 .X((value, index) => value.month)
                 .Y(value => value.Value);
 
-                var qq = list_purchases.
+                var categories_by_month = list_purchases.
                     SelectMany(x => x.items).
                     GroupBy(x => x.category).
                     Select(x => new { category = x.Key, list = x.GroupBy(d => d.dt.Month) });
@@ -350,7 +350,7 @@ namespace Zaldevik.Pages
                     listMonths.Add(i);
                 }
 
-                foreach (var item in qq)
+                foreach (var item in categories_by_month)
                 {
                     var cat = item.category ?? new MyCategoryClass()
                     {
@@ -438,7 +438,7 @@ namespace Zaldevik.Pages
                     .X((value, index) => index)
                     .Y(value => value.Value);
 
-                    SeriesCollection qqq = new SeriesCollection(customModel);
+                    SeriesCollection series = new SeriesCollection(customModel);
 
                     foreach (var item in listResultCategories)
                     {
@@ -466,7 +466,7 @@ namespace Zaldevik.Pages
 
                             System.Windows.Media.Brush brush_default = (System.Windows.Media.Brush)new System.Windows.Media.BrushConverter().ConvertFromString(cat.Color.ToString());
 
-                            qqq.Add(new ColumnSeries()
+                            series.Add(new ColumnSeries()
                             {
                                 Title = cat.Name,
                                 DataLabels = true,
@@ -492,7 +492,7 @@ namespace Zaldevik.Pages
                         }
                     }
 
-                    series_result.Add(user, qqq);
+                    series_result.Add(user, series);
                 }
             }
 
@@ -522,7 +522,7 @@ namespace Zaldevik.Pages
                     .X((value, index) => value.month)
                     .Y(value => value.Value);
 
-                    var qq = list_purchases.
+                    var categories_by_month = list_purchases.
                         SelectMany(x => x.items).
                         GroupBy(x => x.category).
                         Select(x => new { category = x.Key, list = x.GroupBy(d => d.dt.Month) });
@@ -535,7 +535,7 @@ namespace Zaldevik.Pages
                         listMonths.Add(i);
                     }
 
-                    foreach (var item in qq)
+                    foreach (var item in categories_by_month)
                     {
                         var cat = item.category ?? new MyCategoryClass()
                         {
